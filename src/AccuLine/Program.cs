@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -26,20 +27,19 @@ namespace AccuLine
 
                 while (true)
                 {
-                    char word;
                     int read;
-                    var json = string.Empty;
-                    // Each request ends with a form-feed byte. Bytes are cast straight to char, so
-                    // only single-byte text arrives intact.
+                    var bytes = new List<byte>();
+                    // Each request ends with a form-feed byte; its bytes are decoded as UTF-8 once
+                    // the form feed has come.
                     while ((read = server.ReadByte()) != '\f')
                     {
                         // A negative read means the client disconnected, which ends the process;
                         // only one client is ever served.
                         if (read < 0)
                             return;
-                        word = (char)read;
-                        json += word;
+                        bytes.Add((byte)read);
                     }
+                    var json = Encoding.UTF8.GetString(bytes.ToArray());
 
                     // Malformed JSON yields an empty Data whose null Command falls to the default
                     // case.
@@ -107,7 +107,8 @@ namespace AccuLine
             writer.Flush();
 
             // Replies carry no terminator; this blocks until the client has read every byte.
-            server.WaitForPipeDrain();
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                server.WaitForPipeDrain();
         }
 
         /// <summary>
@@ -149,7 +150,7 @@ namespace AccuLine
             }
             catch (Exception e)
             {
-                Console.Error.WriteLine("ERROR: acculine getApiVersion. {0}", e.Message);
+                Console.Error.WriteLine("ERROR: acculine isReady. {0}", e.Message);
                 return -3;
             }
         }
