@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
+using Newtonsoft.Json;
 using Xunit;
 
 // The pipe has one fixed name, so only one wrapper may run at a time.
@@ -46,13 +47,106 @@ namespace AccuLine.Tests
         }
     }
 
-    public class WrapperTests
+    public class WrapperTests : IDisposable
     {
+        readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+
+        static string Request(string command, params string[] args) => JsonConvert.SerializeObject(new { command, args });
+
+        static Wrapper Initialized()
+        {
+            var wrapper = new Wrapper();
+            wrapper.Ask(Request("initialize"));
+            return wrapper;
+        }
+
+        public void Dispose() => Directory.Delete(folder, true);
+
         [Fact]
         public void InitializeAnswersZero()
         {
             using (var wrapper = new Wrapper())
                 Assert.Equal("0", wrapper.Ask("{\"command\":\"initialize\"}"));
+        }
+
+        [Fact]
+        public void IsReadyAfterInitializeAnswersZero()
+        {
+            using (var wrapper = Initialized())
+                Assert.Equal("0", wrapper.Ask(Request("isReady")));
+        }
+
+        [Fact]
+        public void GetApiVersionAnswersThePackedVersion()
+        {
+            using (var wrapper = Initialized())
+                Assert.Equal(((1u << 24) | (2u << 16) | (3u << 8) | 4u).ToString(), wrapper.Ask(Request("getApiVersion")));
+        }
+
+        [Fact]
+        public void StartAnswersTrue()
+        {
+            using (var wrapper = Initialized())
+                Assert.Equal("True", wrapper.Ask(Request("start")));
+        }
+
+        [Fact]
+        public void TakeSnapshotWritesTheFileUnderItsNonAsciiName()
+        {
+            var path = Path.Combine(folder, "スナップ.txt");
+            using (var wrapper = Initialized())
+                Assert.Equal("0", wrapper.Ask(Request("takeSnapshot", path)));
+            Assert.True(File.Exists(path));
+        }
+
+        [Fact]
+        public void TakeSnapshotWithInfoWritesTheSettings()
+        {
+            var path = Path.Combine(folder, "info.txt");
+            using (var wrapper = Initialized())
+                Assert.Equal("0", wrapper.Ask(Request("takeSnapshotWithInfo", path)));
+            Assert.Contains("version=1.2.3.4", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void CommandsBeforeInitializeAnswerTheirFailureValues()
+        {
+            using (var wrapper = new Wrapper())
+            {
+                Assert.Equal("-3", wrapper.Ask(Request("isReady")));
+                Assert.Equal("0", wrapper.Ask(Request("getApiVersion")));
+                Assert.Equal("False", wrapper.Ask(Request("start")));
+                Assert.Equal("-1", wrapper.Ask(Request("takeSnapshot", Path.Combine(folder, "snap.txt"))));
+            }
+        }
+
+        [Fact]
+        public void SnapshotInAMissingFolderAnswersMinusOneAndTheProgramGoesOn()
+        {
+            using (var wrapper = Initialized())
+            {
+                Assert.Equal("-1", wrapper.Ask(Request("takeSnapshot", Path.Combine(folder, "missing", "snap.txt"))));
+                Assert.Equal("True", wrapper.Ask(Request("start")));
+            }
+        }
+
+        [Fact]
+        public void UnknownCommandAndMalformedJsonGetNoReply()
+        {
+            using (var wrapper = new Wrapper())
+            {
+                wrapper.Send(Request("unknown"));
+                wrapper.Send("{bad");
+                Assert.Equal("0", wrapper.Ask(Request("initialize")));
+            }
+        }
+
+        [Fact]
+        public void DisconnectEndsTheProcess()
+        {
+            var wrapper = Initialized();
+            wrapper.Dispose();
+            Assert.Equal(0, wrapper.Process.ExitCode);
         }
     }
 }
