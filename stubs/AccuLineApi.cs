@@ -1,13 +1,15 @@
 // A plain stand-in for the AccuLine application and the API that its maker ships with it, which
 // can't be had here. It is compiled into the program where the vendor's assembly would be
-// referenced, and answers as an installed application that starts when asked.
+// referenced, and answers as an installed application that starts when asked. Its version is
+// ACCULINE_VERSION where that is set.
+using System;
 using System.IO;
 
 namespace AccuLine
 {
     class AccuLineApi
     {
-        const string Version = "1.2.3.4";
+        static readonly string Version = Environment.GetEnvironmentVariable("ACCULINE_VERSION") ?? "1.2.3.4";
         bool started;
 
         public int CheckInstalledAccuLine()

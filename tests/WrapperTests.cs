@@ -19,10 +19,12 @@ namespace AccuLine.Tests
         public readonly Process Process;
         readonly NamedPipeClientStream client = new NamedPipeClientStream(".", "acculine-ipc", PipeDirection.InOut);
 
-        public Wrapper()
+        public Wrapper(string version = "1.2.3.4")
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AccuLineWrapper.exe");
-            Process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false });
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false };
+            start.EnvironmentVariables["ACCULINE_VERSION"] = version;
+            Process = Process.Start(start);
             client.Connect(10000);
         }
 
@@ -53,9 +55,9 @@ namespace AccuLine.Tests
 
         static string Request(string command, params string[] args) => JsonConvert.SerializeObject(new { command, args });
 
-        static Wrapper Initialized()
+        static Wrapper Initialized(string version = "1.2.3.4")
         {
-            var wrapper = new Wrapper();
+            var wrapper = new Wrapper(version);
             wrapper.Ask(Request("initialize"));
             return wrapper;
         }
@@ -81,6 +83,8 @@ namespace AccuLine.Tests
         {
             using (var wrapper = Initialized())
                 Assert.Equal(((1u << 24) | (2u << 16) | (3u << 8) | 4u).ToString(), wrapper.Ask(Request("getApiVersion")));
+            using (var wrapper = Initialized("1.2.3"))
+                Assert.Equal(((1u << 24) | (2u << 16) | (3u << 8)).ToString(), wrapper.Ask(Request("getApiVersion")));
         }
 
         [Fact]

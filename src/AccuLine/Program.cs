@@ -169,8 +169,8 @@ namespace AccuLine
                 Version version = new Version(version_str);
                 api_version |= (uint)(version.Major << 24);
                 api_version |= (uint)(version.Minor << 16);
-                api_version |= (uint)(version.Build << 8);
-                api_version |= (uint)(version.Revision);
+                api_version |= (uint)(Math.Max(version.Build, 0) << 8);
+                api_version |= (uint)(Math.Max(version.Revision, 0));
             }
             catch (Exception e)
             {
